@@ -162,8 +162,48 @@ namespace plugin_sigiss2.Tests
         [Fact]
         public void ConsultasECancelamentoDesconhecidosDevolvemAMensagemDoServidor()
         {
+            Assert.Contains("<Situacao>3</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E86</Codigo>", ConsultaLote("10000000000107", "999"));
             Assert.Contains("<Codigo>E4</Codigo><Mensagem>Esse RPS não existe na base de dados</Mensagem>", ConsultaRps("10000000000107", "1"));
+            Assert.Contains("<Codigo>E180</Codigo><Mensagem>Nenhuma NFS-e encontrada na faixa informada</Mensagem>", ConsultaFaixa("10000000000107", "202600000001", "202600000009"));
             Assert.Contains("<Codigo>E78</Codigo><Mensagem>NFS-e 1 inexistente</Mensagem>", Cancela("10000000000107", "202600000001"));
+        }
+
+        [Fact]
+        public void ConversoresTipadosConvertemARespostaDoSigiss()
+        {
+            string xml = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><CompNfse><Nfse><InfNfse Id=\"nfse5\">" +
+                         "<Numero>5</Numero><CodigoVerificacao>ABC123</CodigoVerificacao><DataEmissao>2026-12-10T15:30:00</DataEmissao>" +
+                         "<ValoresNfse><BaseCalculo>1000</BaseCalculo><ValorLiquidoNfse>993.50</ValorLiquidoNfse></ValoresNfse>" +
+                         "<PrestadorServico><Endereco><Endereco>Avenida Paulista</Endereco><Numero>1000</Numero><Uf>SP</Uf><CodigoPais>1058</CodigoPais><Cep>01310100</Cep></Endereco></PrestadorServico>" +
+                         "<OrgaoGerador><CodigoMunicipio>3550308</CodigoMunicipio><Uf>SP</Uf></OrgaoGerador>" +
+                         "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico>" +
+                         "<Rps><IdentificacaoRps><Numero>7</Numero><Serie>E</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>2026-12-10</DataEmissao><Status>1</Status>" +
+                         "<RpsSubstituido><Numero>6</Numero><Serie>E</Serie><Tipo>1</Tipo></RpsSubstituido></Rps><Competencia>2026-12-10</Competencia>" +
+                         "<Servico><Valores><ValorServicos>1000</ValorServicos><ValorPis>6.50</ValorPis></Valores><IssRetido>2</IssRetido><ResponsavelRetencao>1</ResponsavelRetencao>" +
+                         "<ItemListaServico>01.07</ItemListaServico><Discriminacao>Suporte</Discriminacao><CodigoMunicipio>3550308</CodigoMunicipio><ExigibilidadeISS>1</ExigibilidadeISS></Servico>" +
+                         "</InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ConsultarNfseRpsResposta>";
+            nfse_sigiss2.ConsultarNfseRpsResposta lida = (nfse_sigiss2.ConsultarNfseRpsResposta)new XmlSerializer(typeof(nfse_sigiss2.ConsultarNfseRpsResposta)).Deserialize(new StringReader(xml));
+
+            tcInfNfse nfse = ((tcCompNfse)new plugins.plugin_sigiss2().ConverteConsultarNfseRpsResposta(lida).Item).Nfse.InfNfse;
+            tcInfDeclaracaoPrestacaoServico dps = nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
+            Assert.Equal("5", nfse.Numero);
+            Assert.Equal("Avenida Paulista", nfse.EnderecoPrestadorServico.Endereco);
+            Assert.Equal(1058, nfse.EnderecoPrestadorServico.CodigoPais);
+            Assert.Equal(993.50m, nfse.ValoresNfse.ValorLiquidoNfse);
+            Assert.True(dps.Servico.Valores.ValorPisSpecified);
+            Assert.Equal(6.50m, dps.Servico.Valores.ValorPis);
+            Assert.Equal(1, dps.Servico.ResponsavelRetencao);
+            Assert.Equal("6", dps.Rps.RpsSubstituido.Numero);
+        }
+
+        [Fact]
+        public void HoraDaRespostaMantemORelogioDe24Horas()
+        {
+            string resposta = "<soap:Envelope xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\"><soap:Body><ConsultarNfsePorRpsResponse xmlns=\"http://tempuri.org/\"><ConsultarNfsePorRpsResult>" +
+                              "&lt;ConsultarNfseRpsResposta&gt;&lt;CompNfse&gt;&lt;Nfse&gt;&lt;InfNfse&gt;&lt;Numero&gt;3&lt;/Numero&gt;&lt;CodigoVerificacao&gt;X&lt;/CodigoVerificacao&gt;" +
+                              "&lt;DataEmissao&gt;2026-12-10T15:30:00&lt;/DataEmissao&gt;&lt;IdentificacaoRps&gt;&lt;Numero&gt;1&lt;/Numero&gt;&lt;Serie&gt;E&lt;/Serie&gt;&lt;/IdentificacaoRps&gt;" +
+                              "&lt;/InfNfse&gt;&lt;/Nfse&gt;&lt;/CompNfse&gt;&lt;/ConsultarNfseRpsResposta&gt;</ConsultarNfsePorRpsResult></ConsultarNfsePorRpsResponse></soap:Body></soap:Envelope>";
+            Assert.Contains("<DataEmissao>2026-12-10T15:30:00</DataEmissao>", new plugins.plugin_sigiss2().ConverteConsultarNfseRpsResposta(resposta));
         }
 
         [Fact]

@@ -647,7 +647,7 @@ namespace plugins
             if (nfseOrig.PrestadorServico.Endereco != null)
             {
                 nfseDest.EnderecoPrestadorServico = new nfsetipos.tcEndereco();
-                nfseDest.EnderecoPrestadorServico.Endereco = nfseOrig.PrestadorServico.Endereco.ToString();
+                nfseDest.EnderecoPrestadorServico.Endereco = nfseOrig.PrestadorServico.Endereco.Endereco;
                 nfseDest.EnderecoPrestadorServico.Numero = nfseOrig.PrestadorServico.Endereco.Numero;
                 nfseDest.EnderecoPrestadorServico.Complemento = nfseOrig.PrestadorServico.Endereco.Complemento;
                 nfseDest.EnderecoPrestadorServico.Bairro = nfseOrig.PrestadorServico.Endereco.Bairro;
@@ -683,8 +683,9 @@ namespace plugins
                 infDPSDest.Rps.DataEmissao = infDPSOrig.Rps.DataEmissao;
 
                 infDPSDest.Rps.Status = 1;
-                if (infDPSDest.Rps.RpsSubstituido != null)
+                if (infDPSOrig.Rps.RpsSubstituido != null)
                 {
+                    infDPSDest.Rps.RpsSubstituido = new nfsetipos.tcIdentificacaoRps();
                     infDPSDest.Rps.RpsSubstituido.Numero = infDPSOrig.Rps.RpsSubstituido.Numero;
                     infDPSDest.Rps.RpsSubstituido.Serie = infDPSOrig.Rps.RpsSubstituido.Serie;
                     infDPSDest.Rps.RpsSubstituido.Tipo = infDPSOrig.Rps.RpsSubstituido.Tipo;
@@ -708,30 +709,30 @@ namespace plugins
                         ValoresDest.ValorServicos = ValoresOrig.ValorServicos;
                         ValoresDest.ValorDeducoesSpecified = ValoresOrig.ValorDeducoesSpecified;
                         ValoresDest.ValorDeducoes = ValoresOrig.ValorDeducoes;
-                        ValoresDest.ValorPisSpecified = ValoresDest.ValorPisSpecified;
-                        ValoresDest.ValorPis = ValoresDest.ValorPis;
-                        ValoresDest.ValorCofinsSpecified = ValoresDest.ValorCofinsSpecified;
-                        ValoresDest.ValorCofins = ValoresDest.ValorCofins;
-                        ValoresDest.ValorInssSpecified = ValoresDest.ValorInssSpecified;
-                        ValoresDest.ValorInss = ValoresDest.ValorInss;
-                        ValoresDest.ValorIrSpecified = ValoresDest.ValorIrSpecified;
-                        ValoresDest.ValorIr = ValoresDest.ValorIr;
-                        ValoresDest.ValorCsllSpecified = ValoresDest.ValorCsllSpecified;
-                        ValoresDest.ValorCsll = ValoresDest.ValorCsll;
-                        ValoresDest.OutrasRetencoesSpecified = ValoresDest.OutrasRetencoesSpecified;
-                        ValoresDest.OutrasRetencoes = ValoresDest.OutrasRetencoes;
-                        ValoresDest.ValorIssSpecified = ValoresDest.ValorIssSpecified;
-                        ValoresDest.ValorIss = ValoresDest.ValorIss;
-                        ValoresDest.AliquotaSpecified = ValoresDest.AliquotaSpecified;
-                        ValoresDest.Aliquota = ValoresDest.Aliquota;
-                        ValoresDest.DescontoIncondicionadoSpecified = ValoresDest.DescontoIncondicionadoSpecified;
-                        ValoresDest.DescontoIncondicionado = ValoresDest.DescontoIncondicionado;
-                        ValoresDest.DescontoCondicionadoSpecified = ValoresDest.DescontoCondicionadoSpecified;
-                        ValoresDest.DescontoCondicionado = ValoresDest.DescontoCondicionado;
+                        ValoresDest.ValorPisSpecified = ValoresOrig.ValorPisSpecified;
+                        ValoresDest.ValorPis = ValoresOrig.ValorPis;
+                        ValoresDest.ValorCofinsSpecified = ValoresOrig.ValorCofinsSpecified;
+                        ValoresDest.ValorCofins = ValoresOrig.ValorCofins;
+                        ValoresDest.ValorInssSpecified = ValoresOrig.ValorInssSpecified;
+                        ValoresDest.ValorInss = ValoresOrig.ValorInss;
+                        ValoresDest.ValorIrSpecified = ValoresOrig.ValorIrSpecified;
+                        ValoresDest.ValorIr = ValoresOrig.ValorIr;
+                        ValoresDest.ValorCsllSpecified = ValoresOrig.ValorCsllSpecified;
+                        ValoresDest.ValorCsll = ValoresOrig.ValorCsll;
+                        ValoresDest.OutrasRetencoesSpecified = ValoresOrig.OutrasRetencoesSpecified;
+                        ValoresDest.OutrasRetencoes = ValoresOrig.OutrasRetencoes;
+                        ValoresDest.ValorIssSpecified = ValoresOrig.ValorIssSpecified;
+                        ValoresDest.ValorIss = ValoresOrig.ValorIss;
+                        ValoresDest.AliquotaSpecified = ValoresOrig.AliquotaSpecified;
+                        ValoresDest.Aliquota = ValoresOrig.Aliquota;
+                        ValoresDest.DescontoIncondicionadoSpecified = ValoresOrig.DescontoIncondicionadoSpecified;
+                        ValoresDest.DescontoIncondicionado = ValoresOrig.DescontoIncondicionado;
+                        ValoresDest.DescontoCondicionadoSpecified = ValoresOrig.DescontoCondicionadoSpecified;
+                        ValoresDest.DescontoCondicionado = ValoresOrig.DescontoCondicionado;
                     }
                     DadosDest.IssRetido = DadosOrig.IssRetido;
                     DadosDest.ResponsavelRetencaoSpecified = DadosDest.ResponsavelRetencaoSpecified;
-                    DadosDest.ResponsavelRetencao = DadosDest.ResponsavelRetencao;
+                    DadosDest.ResponsavelRetencao = DadosOrig.ResponsavelRetencao;
                     DadosDest.ItemListaServico = DadosOrig.ItemListaServico.ToString();
                     DadosDest.CodigoCnaeSpecified = DadosOrig.CodigoCnaeSpecified;
                     DadosDest.CodigoCnae = DadosOrig.CodigoCnae;
@@ -1295,19 +1296,19 @@ namespace plugins
         {
             try
             {
-                data = Convert.ToDateTime(data, new System.Globalization.CultureInfo("en-US")).ToString("yyyy-MM-ddThh:mm:ss");
+                data = Convert.ToDateTime(data, new System.Globalization.CultureInfo("en-US")).ToString("yyyy-MM-ddTHH:mm:ss");
             }
             catch (Exception)
             {
                 try
                 {
                     Log.WriteLine("erro FormataData(1)");
-                    data = Convert.ToDateTime(data).ToString("yyyy-MM-ddThh:mm:ss");
+                    data = Convert.ToDateTime(data).ToString("yyyy-MM-ddTHH:mm:ss");
                 }
                 catch (Exception)
                 {
                     Log.WriteLine("erro FormataData(2)");
-                    data = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss");
+                    data = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
                 }
             }
             return data;
@@ -1463,7 +1464,7 @@ namespace plugins
 
                 xmlDoc.LoadXml(resp);
                 listaDataEmissaoDepois = xmlDoc.GetElementsByTagName("DataEmissao", "*");
-                String dataEmissao = FormataData(listaDataEmissaoDepois[0].InnerText);
+                String dataEmissao = listaDataEmissaoDepois.Count > 0 ? FormataData(listaDataEmissaoDepois[0].InnerText) : "";
                 listanumeroconsultarDepois = xmlDoc.GetElementsByTagName("Numero", "*");
                 listaserieconsultarDepois = xmlDoc.GetElementsByTagName("Serie", "*");
                 listaVerificar = xmlDoc.GetElementsByTagName("CodigoVerificacao", "*");
@@ -1478,7 +1479,7 @@ namespace plugins
                 }
                 if (ano == "") { ano = "0"; }
 
-                serie = listaserieconsultarDepois[0].InnerText;
+                serie = listaserieconsultarDepois.Count > 0 ? listaserieconsultarDepois[0].InnerText : "";
                 if (serie == "") { serie = "."; }
 
                 if (listanumeroconsultarDepois != null && listanumeroconsultarDepois.Count > 0)
@@ -1690,7 +1691,7 @@ namespace plugins
                 resp = resp.Replace("&lt;", "<").Replace("&gt;", ">").Replace("\"\"", "\"");
                 resp = resp.Replace("URI=\">", "URI=\"\">");
 
-                resp = resp.Substring(0, resp.IndexOf("</CompNfse>") + 11);
+                if (resp.Contains("</CompNfse>")) resp = resp.Substring(0, resp.IndexOf("</CompNfse>") + 11);
 
                 Log.WriteLine("Resposta convertida: \n" + resp);
 
@@ -1878,7 +1879,7 @@ namespace plugins
         {
             string nfse = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             string cpfcnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
-            string dataHora = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss");
+            string dataHora = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
             string retorno = "";
 
             string retConfirmacaoCancelamento = "<RetCancelamento>" +

@@ -2,6 +2,7 @@
 // Atende por SOAP 1.2 as cinco operações que o plugin_sigiss2 usa, com o estado em memória.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -18,7 +19,7 @@ namespace sigiss
 
         private class Nota
         {
-            public string Prestador, RpsNumero, RpsSerie, RpsTipo, CodigoVerificacao, InfDeclaracaoPrestacaoServico;
+            public string Prestador, RpsNumero, RpsSerie, RpsTipo, CodigoVerificacao, InfDeclaracaoPrestacaoServico, ValoresNfse, PrestadorServico;
             public long Numero;
             public DateTime DataEmissao;
             public bool Cancelada;
@@ -147,6 +148,9 @@ namespace sigiss
                     RpsTipo = Texto(rps, "Tipo"),
                     CodigoVerificacao = Guid.NewGuid().ToString("N").Substring(0, 9).ToUpper(),
                     InfDeclaracaoPrestacaoServico = inf.OuterXml,
+                    ValoresNfse = ValoresNfse(inf),
+                    PrestadorServico = "<PrestadorServico><IdentificacaoPrestador>" + inf.GetElementsByTagName("Prestador", "*")[0].InnerXml +
+                                       "</IdentificacaoPrestador></PrestadorServico>",
                     DataEmissao = DateTime.Now,
                 };
                 if (notas.Any(n => n.Prestador == prestador && n.RpsNumero == nota.RpsNumero && n.RpsSerie == nota.RpsSerie && n.RpsTipo == nota.RpsTipo))
@@ -210,8 +214,36 @@ namespace sigiss
                    "<Numero>" + nota.Numero + "</Numero>" +
                    "<CodigoVerificacao>" + nota.CodigoVerificacao + "</CodigoVerificacao>" +
                    "<DataEmissao>" + nota.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") + "</DataEmissao>" +
+                   nota.ValoresNfse + nota.PrestadorServico +
                    "<DeclaracaoPrestacaoServico>" + nota.InfDeclaracaoPrestacaoServico + "</DeclaracaoPrestacaoServico>" +
                    "</InfNfse></Nfse></CompNfse>";
+        }
+
+        // Valores da NFS-e calculados dos Valores do RPS pelas regras da ABRASF; valor não enviado conta como zero.
+        private static string ValoresNfse(XmlElement inf)
+        {
+            decimal baseCalculo = Valor(inf, "ValorServicos") - Valor(inf, "ValorDeducoes") - Valor(inf, "DescontoIncondicionado");
+            string aliquota = Texto(inf, "Aliquota");
+            decimal valorIss = Texto(inf, "ValorIss") != "" ? Valor(inf, "ValorIss") : Math.Round(baseCalculo * Valor(inf, "Aliquota") / 100, 2);
+            decimal valorLiquido = Valor(inf, "ValorServicos") - Valor(inf, "ValorPis") - Valor(inf, "ValorCofins") - Valor(inf, "ValorInss") -
+                                   Valor(inf, "ValorIr") - Valor(inf, "ValorCsll") - Valor(inf, "OutrasRetencoes") -
+                                   Valor(inf, "DescontoIncondicionado") - Valor(inf, "DescontoCondicionado") -
+                                   (Texto(inf, "IssRetido") == "1" ? valorIss : 0);
+            return "<ValoresNfse><BaseCalculo>" + Decimal2(baseCalculo) + "</BaseCalculo>" +
+                   (aliquota != "" ? "<Aliquota>" + aliquota + "</Aliquota>" : "") +
+                   "<ValorIss>" + Decimal2(valorIss) + "</ValorIss>" +
+                   "<ValorLiquidoNfse>" + Decimal2(valorLiquido) + "</ValorLiquidoNfse></ValoresNfse>";
+        }
+
+        private static decimal Valor(XmlElement inf, string nome)
+        {
+            string texto = Texto(inf, nome);
+            return texto == "" ? 0 : decimal.Parse(texto, CultureInfo.InvariantCulture);
+        }
+
+        private static string Decimal2(decimal valor)
+        {
+            return valor.ToString("0.00", CultureInfo.InvariantCulture);
         }
 
         private static string Erro(string resposta, string codigo, string mensagem)

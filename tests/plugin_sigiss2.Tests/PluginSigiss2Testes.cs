@@ -105,6 +105,11 @@ namespace plugin_sigiss2.Tests
         {
             string resposta = Envia(Lote("10000000000101", 1));
             Assert.Matches("<NumeroLote>1</NumeroLote><DataRecebimento>[0-9-]{10}T00:00:00</DataRecebimento><Protocolo>\\d+</Protocolo>", resposta);
+
+            // Um item da lista de serviço desconhecido não vai como 01.01: nada é enviado
+            BeltaroEnviarLoteRpsEnvio itemDesconhecido = Lote("10000000000101", 3);
+            itemDesconhecido.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico = "99.99";
+            Assert.Throws<ArgumentException>(() => Envia(itemDesconhecido));
         }
 
         [Fact]
@@ -181,6 +186,7 @@ namespace plugin_sigiss2.Tests
                          "<RpsSubstituido><Numero>6</Numero><Serie>E</Serie><Tipo>1</Tipo></RpsSubstituido></Rps><Competencia>2026-12-10</Competencia>" +
                          "<Servico><Valores><ValorServicos>1000</ValorServicos><ValorPis>6.50</ValorPis></Valores><IssRetido>2</IssRetido><ResponsavelRetencao>1</ResponsavelRetencao>" +
                          "<ItemListaServico>01.07</ItemListaServico><Discriminacao>Suporte</Discriminacao><CodigoMunicipio>3550308</CodigoMunicipio><ExigibilidadeISS>1</ExigibilidadeISS></Servico>" +
+                         "<Tomador><RazaoSocial>Example Software Inc.</RazaoSocial><Endereco><Endereco>Main Street</Endereco><CodigoPais>2496</CodigoPais></Endereco></Tomador>" +
                          "</InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ConsultarNfseRpsResposta>";
             nfse_sigiss2.ConsultarNfseRpsResposta lida = (nfse_sigiss2.ConsultarNfseRpsResposta)new XmlSerializer(typeof(nfse_sigiss2.ConsultarNfseRpsResposta)).Deserialize(new StringReader(xml));
 
@@ -193,6 +199,9 @@ namespace plugin_sigiss2.Tests
             Assert.True(dps.Servico.Valores.ValorPisSpecified);
             Assert.Equal(6.50m, dps.Servico.Valores.ValorPis);
             Assert.Equal(1, dps.Servico.ResponsavelRetencao);
+            Assert.Equal("01.07", dps.Servico.ItemListaServico);
+            Assert.Null(dps.Tomador.IdentificacaoTomador);
+            Assert.Null(dps.Tomador.Endereco.Uf);
             Assert.Equal("6", dps.Rps.RpsSubstituido.Numero);
         }
 

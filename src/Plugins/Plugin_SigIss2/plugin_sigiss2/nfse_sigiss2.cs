@@ -94,6 +94,8 @@ namespace nfse_sigiss2
         public tcValoresDeclaracaoServico Valores;
         public sbyte IssRetido;
         public sbyte ResponsavelRetencao;
+        [XmlIgnore]
+        public bool ResponsavelRetencaoSpecified;
         public tsItemListaServico ItemListaServico;
         public int CodigoCnae;
         [XmlIgnore]

@@ -80,16 +80,6 @@ namespace plugins
             Log.WriteLine("RESPOSTA\r\n" + respfinal);
             int inicio;
             int fim;
-            if (respfinal.Contains("&lt;") || respfinal.Contains("&gt;"))
-            {
-                respfinal = respfinal.Replace("&lt;", "<").Replace("&gt;", ">");
-
-                inicio = respfinal.IndexOf("<EnviarLoteRpsResposta");
-                respfinal = respfinal.Substring(inicio);
-                fim = respfinal.LastIndexOf("</EnviarLoteRpsResposta>") + 24;
-                respfinal = respfinal.Substring(0, fim);
-                Log.WriteLine("RESPOSTA TRATADA\r\n" + respfinal);
-            }
 
             XmlNodeList numeroLoteEnvio = null;
             XmlNodeList dataRecebimentoEnvio = null;
@@ -99,6 +89,17 @@ namespace plugins
             XmlNodeList protocoloEnvio = null;
             try
             {
+                if (respfinal.Contains("&lt;") || respfinal.Contains("&gt;"))
+                {
+                    respfinal = respfinal.Replace("&lt;", "<").Replace("&gt;", ">");
+
+                    inicio = respfinal.IndexOf("<EnviarLoteRpsResposta");
+                    respfinal = respfinal.Substring(inicio);
+                    fim = respfinal.LastIndexOf("</EnviarLoteRpsResposta>") + 24;
+                    respfinal = respfinal.Substring(0, fim);
+                    Log.WriteLine("RESPOSTA TRATADA\r\n" + respfinal);
+                }
+
                 var xmlDoc = new System.Xml.XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(respfinal);
@@ -367,6 +368,7 @@ namespace plugins
                 ValoresDest.DescontoCondicionado = ValoresOrig.DescontoCondicionado;
 
                 ServDest.IssRetido = ServOrig.IssRetido;
+                ServDest.ResponsavelRetencaoSpecified = ServOrig.ResponsavelRetencaoSpecified;
                 ServDest.ResponsavelRetencao = ServOrig.ResponsavelRetencao;
                 ServDest.ItemListaServico = RetornaItemListaServico(ServOrig.ItemListaServico);
                 ServDest.CodigoCnaeSpecified = ServOrig.CodigoCnaeSpecified;
@@ -437,7 +439,7 @@ namespace plugins
                         tomadorDest.Endereco.CodigoMunicipioSpecified = tomadorOrig.Endereco.CodigoMunicipioSpecified;
                         tomadorDest.Endereco.CodigoMunicipio = tomadorOrig.Endereco.CodigoMunicipio;
                         tomadorDest.Endereco.Uf = selecionaUF(tomadorOrig.Endereco.Uf);
-                        tomadorDest.Endereco.UfSpecified = (tomadorOrig.Endereco.Uf != "");
+                        tomadorDest.Endereco.UfSpecified = (tomadorDest.Endereco.Uf.ToString() == tomadorOrig.Endereco.Uf);
 
                         if (ServDest.CodigoPais != null && ServDest.CodigoPais.Trim() != "1058")
                                 tomadorDest.Endereco.CodigoPais = tomadorOrig.Endereco.CodigoPais.ToString();
@@ -731,9 +733,9 @@ namespace plugins
                         ValoresDest.DescontoCondicionado = ValoresOrig.DescontoCondicionado;
                     }
                     DadosDest.IssRetido = DadosOrig.IssRetido;
-                    DadosDest.ResponsavelRetencaoSpecified = DadosDest.ResponsavelRetencaoSpecified;
+                    DadosDest.ResponsavelRetencaoSpecified = DadosOrig.ResponsavelRetencaoSpecified;
                     DadosDest.ResponsavelRetencao = DadosOrig.ResponsavelRetencao;
-                    DadosDest.ItemListaServico = DadosOrig.ItemListaServico.ToString();
+                    DadosDest.ItemListaServico = DadosOrig.ItemListaServico.ToString().Substring(4).Insert(2, ".");
                     DadosDest.CodigoCnaeSpecified = DadosOrig.CodigoCnaeSpecified;
                     DadosDest.CodigoCnae = DadosOrig.CodigoCnae;
                     DadosDest.CodigoTributacaoMunicipio = DadosOrig.CodigoTributacaoMunicipio;
@@ -758,12 +760,15 @@ namespace plugins
                 if (infDPSOrig.Tomador != null)
                 {
                     infDPSDest.Tomador = new nfsetipos.tcDadosTomador();
-                    infDPSDest.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
-                    infDPSDest.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                    infDPSDest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (infDPSOrig.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_sigiss2.ItemChoiceType.Cnpj)
-                                                                                        ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf;
-                    infDPSDest.Tomador.IdentificacaoTomador.CpfCnpj.Item = infDPSOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
-                    infDPSDest.Tomador.IdentificacaoTomador.InscricaoMunicipal = infDPSOrig.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                    if (infDPSOrig.Tomador.IdentificacaoTomador != null)
+                    {
+                        infDPSDest.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
+                        infDPSDest.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
+                        infDPSDest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (infDPSOrig.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_sigiss2.ItemChoiceType.Cnpj)
+                                                                                            ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf;
+                        infDPSDest.Tomador.IdentificacaoTomador.CpfCnpj.Item = infDPSOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                        infDPSDest.Tomador.IdentificacaoTomador.InscricaoMunicipal = infDPSOrig.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                    }
                     infDPSDest.Tomador.RazaoSocial = infDPSOrig.Tomador.RazaoSocial;
 
                     if (infDPSOrig.Tomador.Endereco != null)
@@ -775,9 +780,9 @@ namespace plugins
                         infDPSDest.Tomador.Endereco.Bairro = infDPSOrig.Tomador.Endereco.Bairro;
                         infDPSDest.Tomador.Endereco.CodigoMunicipioSpecified = infDPSOrig.Tomador.Endereco.CodigoMunicipioSpecified;
                         infDPSDest.Tomador.Endereco.CodigoMunicipio = infDPSOrig.Tomador.Endereco.CodigoMunicipio;
-                        infDPSDest.Tomador.Endereco.Uf = infDPSOrig.Tomador.Endereco.Uf.ToString();
+                        infDPSDest.Tomador.Endereco.Uf = infDPSOrig.Tomador.Endereco.UfSpecified ? infDPSOrig.Tomador.Endereco.Uf.ToString() : null;
                         infDPSDest.Tomador.Endereco.CodigoPais = Convert.ToInt16(infDPSOrig.Tomador.Endereco.CodigoPais);
-                        infDPSDest.Tomador.Endereco.Cep = infDPSOrig.Tomador.Endereco.Cep.ToString();
+                        infDPSDest.Tomador.Endereco.Cep = infDPSOrig.Tomador.Endereco.Cep;
                     }
 
                     if (infDPSOrig.Tomador.Contato != null)
@@ -1160,7 +1165,7 @@ namespace plugins
                 case "38.01": return nfse_sigiss2.tsItemListaServico.Item3801;
                 case "39.01": return nfse_sigiss2.tsItemListaServico.Item3901;
                 case "40.01": return nfse_sigiss2.tsItemListaServico.Item4001;
-                default: return nfse_sigiss2.tsItemListaServico.Item0101;
+                default: throw new ArgumentException("Item da lista de serviço desconhecido: " + item);
             }
         }
 
@@ -1219,13 +1224,14 @@ namespace plugins
                 DateTime conversor = Convert.ToDateTime(dataHora);
 
                 data = String.Format("{0}-{1}-{2}", (conversor.Year).ToString("00"), (conversor.Month).ToString("00"), (conversor.Day).ToString("00"));
-                hora = String.Format("{0}:{1}:{2}", (conversor.Hour + 12).ToString("00"), conversor.Minute.ToString("00"), conversor.Second.ToString("00"));
+                hora = String.Format("{0}:{1}:{2}", (conversor.Hour % 12 + 12).ToString("00"), conversor.Minute.ToString("00"), conversor.Second.ToString("00"));
 
                 dataHora = data + "T" + hora;
 
             }
             else
             {
+                if (dataHora.EndsWith(" AM")) dataHora = dataHora.Replace(" 12:", " 00:");
                 dataHora = dataHora.Replace(" AM", "");
                 int pos = dataHora.IndexOf(" ");
                 data = dataHora.Substring(0, pos);
@@ -1697,6 +1703,7 @@ namespace plugins
 
                 XmlNodeList listaDataEmissaoDepois = null;
                 XmlNodeList listanumeroconsultarDepois = null;
+                XmlNodeList listaserieconsultarDepois = null;
                 XmlNodeList listaverificar = null;
                 XmlNodeList listaOptanbte = null;
 
@@ -1705,6 +1712,7 @@ namespace plugins
                 xmlDoc.LoadXml(resp);
                 listaDataEmissaoDepois = xmlDoc.GetElementsByTagName("DataEmissao", "*");
                 listanumeroconsultarDepois = xmlDoc.GetElementsByTagName("Numero", "*");
+                listaserieconsultarDepois = xmlDoc.GetElementsByTagName("Serie", "*");
                 listaverificar = xmlDoc.GetElementsByTagName("CodigoVerificacao", "*");
                 listaOptanbte = xmlDoc.GetElementsByTagName("OptanteSimplesNacional", "*");
 
@@ -1729,7 +1737,7 @@ namespace plugins
                                              "<DeclaracaoPrestacaoServico>" +
                                              "<InfDeclaracaoPrestacaoServico>" +
                                              "<Rps>" +
-                                             "<IdentificacaoRps><Numero>" + ano + "</Numero><Serie>E</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
+                                             "<IdentificacaoRps><Numero>" + ano + "</Numero><Serie>" + (listaserieconsultarDepois.Count > 0 ? listaserieconsultarDepois[0].InnerText : "E") + "</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
                                              "<DataEmissao>" + FormataData(listaDataEmissaoDepois[0].InnerText) + "</DataEmissao>" +
                                              "<Status>1</Status>" +
                                              "</Rps>" +
@@ -1895,7 +1903,7 @@ namespace plugins
                                             "<InscricaoMunicipal>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal + "</InscricaoMunicipal>" +
                                             "<CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio.ToString() + "</CodigoMunicipio>" +
                                             "</IdentificacaoNfse>" +
-                                            "<CodigoCancelamento>2</CodigoCancelamento>" +
+                                            "<CodigoCancelamento>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento + "</CodigoCancelamento>" +
                                             "</InfPedidoCancelamento>" +
                                             "</Pedido>" +
                                             "<DataHora>" + dataHora + "</DataHora>" +

@@ -14,6 +14,11 @@ namespace exemplo
     {
         public static void Main(string[] args)
         {
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine("Uso: dotnet run --project exemplo -- <Operacao> [entrada.xml] [url] [certificado.pfx senha]");
+                Environment.Exit(1);
+            }
             string operacao = args[0];
             string entrada = args.Length > 1 ? args[1] : null;
             string url = args.Length > 2 ? args[2] : "http://localhost:8085/servico.asmx";

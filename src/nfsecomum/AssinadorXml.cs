@@ -34,6 +34,7 @@ namespace nfsecomum
                 keyInfo.AddClause(new KeyInfoX509Data(certificado));
                 signedXml.KeyInfo = keyInfo;
                 signedXml.ComputeSignature();
+                signedXml.SigningKey.Dispose();
 
                 XmlNode apos = elemento;
                 while (tagApos != null && apos != null && apos.LocalName != tagApos)

@@ -1286,16 +1286,17 @@ namespace plugins
             var bytes = encoding.GetBytes(body);
 
             request.ContentLength = bytes.Length;
-            var requestStream = request.GetRequestStream();
-            requestStream.Write(bytes, 0, bytes.Length);
-            requestStream.Close();
+            using (var requestStream = request.GetRequestStream())
+            {
+                requestStream.Write(bytes, 0, bytes.Length);
+            }
 
-            var response = request.GetResponse();
-            var reader = new StreamReader(response.GetResponseStream());
-            string respfinal = reader.ReadToEnd();
-            reader.Close();
-
-            return respfinal;
+            using (var response = request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                string respfinal = reader.ReadToEnd();
+                return respfinal;
+            }
         }
 
         private string FormataData(String data)

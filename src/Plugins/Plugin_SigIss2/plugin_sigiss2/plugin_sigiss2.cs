@@ -1464,7 +1464,7 @@ namespace plugins
                 XmlNodeList listanumeroconsultarDepois = null;
                 XmlNodeList listaserieconsultarDepois = null;
                 XmlNodeList listaVerificar = null;
-                string ano = "";
+                string numeroRps = "";
                 string serie = "";
                 string situacao = "";
 
@@ -1482,9 +1482,9 @@ namespace plugins
                 XmlNodeList listaReRps = xmlDoc.GetElementsByTagName("IdentificacaoRps", "*");
                 foreach (XmlNode node in listaReRps)
                 {
-                    ano = node.ChildNodes.Item(0).InnerText;
+                    numeroRps = node.ChildNodes.Item(0).InnerText;
                 }
-                if (ano == "") { ano = "0"; }
+                if (numeroRps == "") { numeroRps = "0"; }
 
                 serie = listaserieconsultarDepois.Count > 0 ? listaserieconsultarDepois[0].InnerText : "";
                 if (serie == "") { serie = "."; }
@@ -1499,7 +1499,7 @@ namespace plugins
                         "<CodigoVerificacao>" + listaVerificar[0].InnerText + "</CodigoVerificacao>" +
                         "<DataEmissao>" + dataEmissao + "</DataEmissao>" +
                         "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps>" +
-                        "<IdentificacaoRps><Numero>" + ano + "</Numero><Serie>" + serie + "</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
+                        "<IdentificacaoRps><Numero>" + numeroRps + "</Numero><Serie>" + serie + "</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
                         "<DataEmissao>" + dataEmissao + "</DataEmissao>" +
                         "<Status>1</Status>" +
                         "</Rps>" +
@@ -1584,7 +1584,7 @@ namespace plugins
                 XmlNodeList listaserieconsultarDepois = null;
                 XmlNodeList listaverificar = null;
                 XmlNodeList listaOptanbte = null;
-                string ano = "";
+                string numeroRps = "";
 
                 xmlDoc.LoadXml(resp);
                 listaDataEmissaoDepois = xmlDoc.GetElementsByTagName("DataEmissao", "*");
@@ -1599,7 +1599,7 @@ namespace plugins
                 XmlNodeList listaReRps = xmlDoc.GetElementsByTagName("IdentificacaoRps", "*");
                 foreach (XmlNode node in listaReRps)
                 {
-                    ano = node.ChildNodes.Item(0).InnerText;
+                    numeroRps = node.ChildNodes.Item(0).InnerText;
                 }
 
                 if (listanumeroconsultarDepois != null && listanumeroconsultarDepois.Count > 0)
@@ -1615,7 +1615,7 @@ namespace plugins
                                              "<InfDeclaracaoPrestacaoServico>" +
                                              "<Rps>" +
                                              "<IdentificacaoRps>" +
-                                             "<Numero>" + ano + "</Numero>" +
+                                             "<Numero>" + numeroRps + "</Numero>" +
                                              "<Serie>" + listaserieconsultarDepois[0].InnerText + "</Serie>" +
                                              "<Tipo>1</Tipo>" +
                                              "</IdentificacaoRps>" +
@@ -1708,7 +1708,7 @@ namespace plugins
                 XmlNodeList listaverificar = null;
                 XmlNodeList listaOptanbte = null;
 
-                string ano = "";
+                string numeroRps = "";
 
                 xmlDoc.LoadXml(resp);
                 listaDataEmissaoDepois = xmlDoc.GetElementsByTagName("DataEmissao", "*");
@@ -1722,7 +1722,7 @@ namespace plugins
                 XmlNodeList listaReRps = xmlDoc.GetElementsByTagName("IdentificacaoRps", "*");
                 foreach (XmlNode node in listaReRps)
                 {
-                    ano = node.ChildNodes.Item(0).InnerText;
+                    numeroRps = node.ChildNodes.Item(0).InnerText;
                 }
 
                 if (listanumeroconsultarDepois != null && listanumeroconsultarDepois.Count > 0)
@@ -1738,7 +1738,7 @@ namespace plugins
                                              "<DeclaracaoPrestacaoServico>" +
                                              "<InfDeclaracaoPrestacaoServico>" +
                                              "<Rps>" +
-                                             "<IdentificacaoRps><Numero>" + ano + "</Numero><Serie>" + (listaserieconsultarDepois.Count > 0 ? listaserieconsultarDepois[0].InnerText : "E") + "</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
+                                             "<IdentificacaoRps><Numero>" + numeroRps + "</Numero><Serie>" + (listaserieconsultarDepois.Count > 0 ? listaserieconsultarDepois[0].InnerText : "E") + "</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
                                              "<DataEmissao>" + FormataData(listaDataEmissaoDepois[0].InnerText) + "</DataEmissao>" +
                                              "<Status>1</Status>" +
                                              "</Rps>" +

@@ -827,7 +827,7 @@ namespace plugins
                 NumeroNfse = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero.Substring(4);
             }
 
-            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = NumeroNfse.ToString();
+            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = NumeroNfse;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
             dest.Pedido.InfPedidoCancelamento.CodigoCancelamentoSpecified = true;
             dest.Pedido.InfPedidoCancelamento.CodigoCancelamento = orig.Pedido.InfPedidoCancelamento.CodigoCancelamento;
@@ -1260,7 +1260,7 @@ namespace plugins
             string body = "<soap:Envelope xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:tem=\"http://tempuri.org/\">" +
                         "<soap:Body>" +
                             "<tem:" + operacao + ">" +
-                                "<tem:nfseCabecMsg><![CDATA[<cabecalho xmlns=\"http://www.abrasf.org.br/nfse.xsd\" versao=\"2.03\"><versaoDados>2.03</versaoDados></cabecalho>]]></tem:nfseCabecMsg>" +
+                                "<tem:nfseCabecMsg><![CDATA[" + CABECALHO + "]]></tem:nfseCabecMsg>" +
                                 "<tem:nfseDadosMsg><![CDATA[" +
                                     xml +
                                 "]]></tem:nfseDadosMsg>" +
@@ -1294,8 +1294,7 @@ namespace plugins
             using (var response = request.GetResponse())
             using (var reader = new StreamReader(response.GetResponseStream()))
             {
-                string respfinal = reader.ReadToEnd();
-                return respfinal;
+                return reader.ReadToEnd();
             }
         }
 
@@ -1579,20 +1578,16 @@ namespace plugins
 
                 XmlNodeList listaMensagemRetornoDepois = null;
                 XmlNodeList listaDataEmissaoDepois = null;
-                XmlNodeList listaDataEmissaoDepois2 = null;
                 XmlNodeList listanumeroconsultarDepois = null;
                 XmlNodeList listaserieconsultarDepois = null;
                 XmlNodeList listaverificar = null;
-                XmlNodeList listaOptanbte = null;
                 string numeroRps = "";
 
                 xmlDoc.LoadXml(resp);
                 listaDataEmissaoDepois = xmlDoc.GetElementsByTagName("DataEmissao", "*");
-                listaDataEmissaoDepois2 = xmlDoc.GetElementsByTagName("DataEmissao", "*");
                 listanumeroconsultarDepois = xmlDoc.GetElementsByTagName("Numero", "*");
                 listaserieconsultarDepois = xmlDoc.GetElementsByTagName("Serie", "*");
                 listaverificar = xmlDoc.GetElementsByTagName("CodigoVerificacao", "*");
-                listaOptanbte = xmlDoc.GetElementsByTagName("OptanteSimplesNacional", "*");
 
                 resp = "";
 
@@ -1619,10 +1614,10 @@ namespace plugins
                                              "<Serie>" + listaserieconsultarDepois[0].InnerText + "</Serie>" +
                                              "<Tipo>1</Tipo>" +
                                              "</IdentificacaoRps>" +
-                                             "<DataEmissao>" + FormataData(listaDataEmissaoDepois2[0].InnerText) + "</DataEmissao>" +
+                                             "<DataEmissao>" + FormataData(listaDataEmissaoDepois[0].InnerText) + "</DataEmissao>" +
                                              "<Status>1</Status>" +
                                              "</Rps>" +
-                                             "<Competencia>" + FormataData(listaDataEmissaoDepois2[0].InnerText) + "</Competencia>" +
+                                             "<Competencia>" + FormataData(listaDataEmissaoDepois[0].InnerText) + "</Competencia>" +
                                              "</InfDeclaracaoPrestacaoServico>" +
                                              "</DeclaracaoPrestacaoServico>" +
                                              "</InfNfse>" +
@@ -1706,7 +1701,6 @@ namespace plugins
                 XmlNodeList listanumeroconsultarDepois = null;
                 XmlNodeList listaserieconsultarDepois = null;
                 XmlNodeList listaverificar = null;
-                XmlNodeList listaOptanbte = null;
 
                 string numeroRps = "";
 
@@ -1715,7 +1709,6 @@ namespace plugins
                 listanumeroconsultarDepois = xmlDoc.GetElementsByTagName("Numero", "*");
                 listaserieconsultarDepois = xmlDoc.GetElementsByTagName("Serie", "*");
                 listaverificar = xmlDoc.GetElementsByTagName("CodigoVerificacao", "*");
-                listaOptanbte = xmlDoc.GetElementsByTagName("OptanteSimplesNacional", "*");
 
                 resp = "";
 
@@ -1889,7 +1882,6 @@ namespace plugins
             string nfse = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             string cpfcnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             string dataHora = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
-            string retorno = "";
 
             string retConfirmacaoCancelamento = "<RetCancelamento>" +
                                             "<NfseCancelamento versao=\"2.01\">" +
@@ -1911,8 +1903,7 @@ namespace plugins
                                             "</Confirmacao>" +
                                             "</NfseCancelamento>" +
                                             "</RetCancelamento>";
-            retorno = retConfirmacaoCancelamento;
-            return retorno;
+            return retConfirmacaoCancelamento;
         }
         #endregion Conversões genérica
     }
